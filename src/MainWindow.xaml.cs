@@ -600,7 +600,7 @@ namespace ArtikNetworkMode
             DisplayLog(response);
 
             EnableButton(BtnDisconnectFromAP, false);
-            EnableButton(BtnPingTest1, false);
+            EnableButton(BtnPingTest2, false);
             EnableButton(BtnConnectToAP, true);            
         }
 

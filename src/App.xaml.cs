@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ArtikNetworkMode
+{
+    public partial class App : Application
+    {
+    }
+}

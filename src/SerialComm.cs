@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 
 namespace ArtikNetworkMode
@@ -50,23 +49,23 @@ namespace ArtikNetworkMode
         /// </summary>
         public bool SerialQuery(string command, string expect, ref string response)
         {
-            StringBuilder received = new StringBuilder();
+            string received = "";
             Stopwatch elapsed = Stopwatch.StartNew();
 
             port.Write(command);
-            while (received.ToString().Contains(expect) == false)
+            while (received.Contains(expect) == false)
             {
                 if (elapsed.ElapsedMilliseconds > timeout)
                 {
-                    response = received.ToString();
+                    response = received;
                     return false;
                 }
 
                 Thread.Sleep(10);
-                received.Append(port.ReadExisting());
+                received += port.ReadExisting();
             }
 
-            response = received.ToString();
+            response = received;
             return true;
         }
 

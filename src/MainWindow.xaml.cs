@@ -195,8 +195,9 @@ namespace ArtikNetworkMode
             string response;
 
             // Console login with fixed waits rather than prompt matching. 200 ms is allowed for
-            // the password prompt and 1 s for the login banner. Success is judged only by "Last
-            // login: " appearing in the last chunk read.
+            // the password prompt and 1 s for the login banner. Success is judged by "Last login: "
+            // or the shell prompt "]#" appearing in the last chunk read; a first login prints no
+            // "Last login: " line.
             serialport.Send("root\r");
             System.Threading.Thread.Sleep(200);
             response = serialport.ReadExisting();
@@ -208,7 +209,7 @@ namespace ArtikNetworkMode
                 response = serialport.ReadExisting();
                 DisplayLog(response);
             }
-            if (response.Contains("Last login: "))
+            if (response.Contains("Last login: ") || response.Contains("]#"))
             {
                 login = true;
             }
@@ -469,6 +470,7 @@ namespace ArtikNetworkMode
         private void ConnectToApProc(string ssid, string pw)
         {
             string response = "";
+            bool connected = false;
 
             Notice("");
             EnableButton(BtnConnectToAP, false);
@@ -534,6 +536,7 @@ namespace ArtikNetworkMode
                     EnableButton(BtnPingTest2, true);
                     EnableButton(BtnConnectToAP, false);
                     EnableButton(BtnDisconnectFromAP, true);
+                    connected = true;
                     Notice(apSsid + "에 연결되었습니다. (signal:" + signal + ", MAC:" + mac + ")");
                     serialport.SerialQuery("ifconfig wlan0\r", Exp, ref response);
                     DisplayLog(response);
@@ -548,7 +551,7 @@ namespace ArtikNetworkMode
                 Notice("연결 실패");
             }
 
-            EnableButton(BtnConnectToAP, true);
+            EnableButton(BtnConnectToAP, !connected);
             EnableButton(BtnScan, true);
         }
 
@@ -634,9 +637,9 @@ namespace ArtikNetworkMode
             }
 
             // The whole config text is quoted as a single argument, so SSID or password characters
-            // are written literally instead of being interpreted by the shell. The newlines are
-            // real line breaks in the C# string.
-            string set_hostapd = "echo -e " + ShellQuote("interface=wlan0\ndriver=nl80211\nssid="
+            // are written literally instead of being interpreted by the shell or by echo. The
+            // newlines are real line breaks in the C# string.
+            string set_hostapd = "printf '%s\\n' " + ShellQuote("interface=wlan0\ndriver=nl80211\nssid="
                                 + ssid
                                 + "\nhw_mode=" + band + "\nchannel=" + channel
                                 + "\nignore_broadcast_ssid=0\nauth_algs=1\nwpa=2\nwpa_passphrase="
@@ -646,7 +649,7 @@ namespace ArtikNetworkMode
 
             // bind-interfaces makes dnsmasq serve only the interfaces it binds to. The range is
             // written as "start,end".
-            string set_dnsmasq = "echo -e " + ShellQuote("bind-interfaces\ndhcp-range="
+            string set_dnsmasq = "printf '%s\\n' " + ShellQuote("bind-interfaces\ndhcp-range="
                                 + range1 + "," + range2)
                                 + " > /etc/dnsmasq.conf\r";
 

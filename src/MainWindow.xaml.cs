@@ -238,14 +238,14 @@ namespace ArtikNetworkMode
             serialport.Send("\r");
             System.Threading.Thread.Sleep(100);
 
-            string ch = serialport.ReadExisting();
-            DisplayLog(ch);
+            string reply = serialport.ReadExisting();
+            DisplayLog(reply);
 
             // Trailing whitespace is removed so that a shell prompt such as "...]#" ends the
             // string and can be matched by its last two characters.
-            ch = ch.TrimEnd();
+            reply = reply.TrimEnd();
 
-            if (ch.Contains("localhost login:"))
+            if (reply.Contains("localhost login:"))
             {
                 bOpened = Login();
 
@@ -254,7 +254,7 @@ namespace ArtikNetworkMode
                     DisplayLog("login failed!\r\n");
                 }
             }
-            else if (ch.Length >= 2 && ch.Substring(ch.Length - 2, 2) == "]#")
+            else if (reply.Length >= 2 && reply.Substring(reply.Length - 2, 2) == "]#")
             {
                 bOpened = true;
             }

@@ -637,7 +637,7 @@ namespace ArtikNetworkMode
             }
 
             // The whole config text is quoted as a single argument, so SSID or password characters
-            // are written literally instead of being interpreted by the shell or by echo. The
+            // are written literally instead of being interpreted by the shell or as escapes. The
             // newlines are real line breaks in the C# string.
             string set_hostapd = "printf '%s\\n' " + ShellQuote("interface=wlan0\ndriver=nl80211\nssid="
                                 + ssid
